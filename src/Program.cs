@@ -54,7 +54,7 @@ namespace AXSecUninstall
             //Files
             if (Directory.Exists(@"C:\Program Files (x86)\"))
             {
-                DeleteAllDll(@"C:\Program Files (x86)\Gordic\");
+                DeleteAllDll(@"C:\Program Files (x86)\Telvovio\");
             }
             else
             {
