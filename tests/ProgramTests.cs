@@ -12,6 +12,9 @@ namespace AXSecUninstall.Tests
     {
         const string Clsid = @"CLSID\{BC9B791F-CE75-4DD2-81FD-58CD28FECCAF}";
         const string Components = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\93472AE4452C39C4992F9705D851296C";
+        const string Component = Components + @"\597FF4012A2D4014086B5C8A836BFF6E";
+        const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        const string OtherClsid = @"CLSID\{00000000-0000-0000-0000-000000000001}";
 
         static ProgramTests()
         {
@@ -61,10 +64,10 @@ namespace AXSecUninstall.Tests
             Seed(Registry.ClassesRoot, "Telvovio.ActiveX.Security");
             Seed(Registry.ClassesRoot, Clsid);
             Seed(Registry.LocalMachine, @"SOFTWARE\Classes\" + Clsid);
-            Seed(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\TelvovioAXSecurity");
-            Seed(Registry.LocalMachine, Components + @"\597FF4012A2D4014086B5C8A836BFF6E");
-            Seed(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{104FF795-D2A2-4104-80B6-C5A838B6FFE6}");
-            Seed(Registry.ClassesRoot, @"CLSID\{00000000-0000-0000-0000-000000000001}");
+            Seed(Registry.LocalMachine, Uninstall + "TelvovioAXSecurity");
+            Seed(Registry.LocalMachine, Component);
+            Seed(Registry.LocalMachine, Uninstall + "{104FF795-D2A2-4104-80B6-C5A838B6FFE6}");
+            Seed(Registry.ClassesRoot, OtherClsid);
 
             string output = Run();
 
@@ -72,11 +75,11 @@ namespace AXSecUninstall.Tests
             Assert.Null(Registry.ClassesRoot.OpenSubKey("Telvovio.ActiveX.Security"));
             Assert.Null(Registry.ClassesRoot.OpenSubKey(Clsid));
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\" + Clsid));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\TelvovioAXSecurity"));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(Components + @"\597FF4012A2D4014086B5C8A836BFF6E"));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{104FF795-D2A2-4104-80B6-C5A838B6FFE6}"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Uninstall + "TelvovioAXSecurity"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Component));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Uninstall + "{104FF795-D2A2-4104-80B6-C5A838B6FFE6}"));
             Assert.NotNull(Registry.LocalMachine.OpenSubKey(Components));
-            Assert.NotNull(Registry.ClassesRoot.OpenSubKey(@"CLSID\{00000000-0000-0000-0000-000000000001}\Sub"));
+            Assert.NotNull(Registry.ClassesRoot.OpenSubKey(OtherClsid + @"\Sub"));
             Assert.EndsWith("TelvovioAXSecurity Uninstall Done." + Environment.NewLine, output);
 
             string rerun = Run();
