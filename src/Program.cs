@@ -109,6 +109,7 @@ namespace AXSecUninstall
             RegistryKey registryKey = regBranch.OpenSubKey(key);
             if (registryKey != null)
             {
+                registryKey.Close();
                 try
                 {
                     // DeleteSubKeyTree removes the key with all its subkeys; on failure, such as
