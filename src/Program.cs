@@ -76,23 +76,23 @@ namespace AXSecUninstall
         }
 
         /// <summary>
-        /// Takes one product's two codes: guid_1 in the packed 32-character form used under the
-        /// Installer keys, guid_2 in the braced GUID form used under the Uninstall key. Both must
-        /// describe the same product, since guid_2 only appears in the Uninstall path.
+        /// Takes one product's two codes: packedGuid in the packed 32-character form used under the
+        /// Installer keys, guid in the braced GUID form used under the Uninstall key. Both must
+        /// describe the same product, since guid only appears in the Uninstall path.
         /// </summary>
-        private static void DeleteRegistryForGuids(string guid_1, string guid_2)
+        private static void DeleteRegistryForGuids(string packedGuid, string guid)
         {
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Features\" + guid_1);
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Products\" + guid_1);
-            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\UpgradeCodes\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Features\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Products\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{" + guid_2 + "}");
-            // This path nests guid_1 under one fixed component key and the next line uses it
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Features\" + packedGuid);
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\Products\" + packedGuid);
+            DeleteRegistryKey(Registry.ClassesRoot, @"Installer\UpgradeCodes\" + packedGuid);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Features\" + packedGuid);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Classes\Installer\Products\" + packedGuid);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{" + guid + "}");
+            // This path nests packedGuid under one fixed component key and the next line uses it
             // directly under Components; both are tried, and whichever is absent is skipped.
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\93472AE4452C39C4992F9705D851296C\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\" + guid_1);
-            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + guid_1);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\93472AE4452C39C4992F9705D851296C\" + packedGuid);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\" + packedGuid);
+            DeleteRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + packedGuid);
         }
 
         /// <summary>
